@@ -21,7 +21,7 @@ public class LicenseManager
 
     // API
     private static readonly HttpClient _httpClient = new HttpClient();
-    private static readonly string _licenseCheckUrl = "https://licensing.service.example/";
+    internal static readonly string _licenseCheckUrl = "https://licensing.service.example/";
 
     // Import and save the local license file
     public static async Task<bool> ImportAndEncryptLicense(string licenseData, DateTime applicationReleaseDate)

@@ -37,9 +37,8 @@ namespace RemoteSysManager
             List<Host> hosts = dataGrid?.SelectedItems.Cast<Host>().ToList();
 
             JObject appSettings = _appStateManager.LoadAppSettings();
-            // Encryption counts as on whenever the PasswordEncryption key is present, whatever its
-            // value, so a stored false still turns it on.
-            bool passwordEncryption = appSettings?["PasswordEncryption"] != null;
+            // Encryption is on only when the PasswordEncryption setting is saved as true.
+            bool passwordEncryption = IsSettingOn(appSettings, "PasswordEncryption");
 
             SpecifyCredentials specifyCredentialsDialog;
             // Existing credentials are prefilled only when exactly one host is selected. With
@@ -282,50 +281,56 @@ namespace RemoteSysManager
             if (openFileDialog.ShowDialog() == true)
             {
                 string licenseFilePath = openFileDialog.FileName;
-                // This read sits outside the try, so an unreadable file raises an exception that
-                // the catch below does not handle.
-                string licenseContent = File.ReadAllText(licenseFilePath);
 
                 try
                 {
+                    string licenseContent = File.ReadAllText(licenseFilePath);
                     bool validLicense = await LicenseManager.ImportAndEncryptLicense(licenseContent, _applicationReleaseDate);
                     if (validLicense)
                     {
-                        // int.MaxValue serves as the host limit, which removes the cap on how many
-                        // hosts can be added.
-                        maxHosts = int.MaxValue;
-                        // The disabled-button handler is removed first, because otherwise both
-                        // handlers would run on each click.
-                        RemoveHostsButton.Click -= DisabledButton_Click;
-                        AddGridButton.Click -= DisabledButton_Click;
-                        DeleteGridButton.Click -= DisabledButton_Click;
-
-                        // The flags guard against attaching a handler twice, for example when a
-                        // second licence is imported, since a double subscription would run the
-                        // action twice per click.
-                        if (!isRemoveHostsButtonClickedAssigned)
-                        {
-                            RemoveHostsButton.Click += RemoveHostsButton_Click;
-                            isRemoveHostsButtonClickedAssigned = true;
-                        }
-
-                        if (!isAddGridButtonClickedAssigned)
-                        {
-                            AddGridButton.Click += AddGridButton_Click;
-                            isAddGridButtonClickedAssigned = true;
-                        }
-
-                        if (!isDeleteGridButtonClickedAssigned)
-                        {
-                            DeleteGridButton.Click += DeleteGridButton_Click;
-                            isDeleteGridButtonClickedAssigned = true;
-                        }
+                        EnableFullVersion();
                     }
                 }
                 catch (Exception ex)
                 {
                     MessageBox.Show($"Errore durante l'importazione della licenza: {ex.Message}", "Errore", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Lifts the host cap and gives the three buttons their full-version handlers.
+        /// </summary>
+        private void EnableFullVersion()
+        {
+            // int.MaxValue serves as the host limit, which removes the cap on how many
+            // hosts can be added.
+            maxHosts = int.MaxValue;
+            // The disabled-button handler is removed first, because otherwise both
+            // handlers would run on each click.
+            RemoveHostsButton.Click -= DisabledButton_Click;
+            AddGridButton.Click -= DisabledButton_Click;
+            DeleteGridButton.Click -= DisabledButton_Click;
+
+            // The flags guard against attaching a handler twice, for example when a
+            // second licence is imported, since a double subscription would run the
+            // action twice per click.
+            if (!isRemoveHostsButtonClickedAssigned)
+            {
+                RemoveHostsButton.Click += RemoveHostsButton_Click;
+                isRemoveHostsButtonClickedAssigned = true;
+            }
+
+            if (!isAddGridButtonClickedAssigned)
+            {
+                AddGridButton.Click += AddGridButton_Click;
+                isAddGridButtonClickedAssigned = true;
+            }
+
+            if (!isDeleteGridButtonClickedAssigned)
+            {
+                DeleteGridButton.Click += DeleteGridButton_Click;
+                isDeleteGridButtonClickedAssigned = true;
             }
         }
         private async void LicenseInfo_Click(object sender, RoutedEventArgs e)
@@ -343,8 +348,8 @@ namespace RemoteSysManager
             // Check if the exportOption is "All grids"
             bool exportAllGrids = exportOption == "All grids";
 
-            // Create an instance of DataGridExporter
-            DataGridExporter exporter = new DataGridExporter(exportAllGrids);
+            // Create an instance of ExportGrid
+            ExportGrid exporter = new ExportGrid(exportAllGrids);
 
             // Perform export operation based on the exportOption
             if (exporter.ShowDialog() == true)
@@ -393,33 +398,40 @@ namespace RemoteSysManager
             if (!Functions.IsRunningAsAdmin())
             {
                 MessageBoxResult result = MessageBox.Show("The application will be restarted with administrator privileges. Do you want to continue? You will lose any unsaved data.", "Restart with Admin Rights", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-                if (result == MessageBoxResult.Yes)
+                // This copy ends only when the elevated one started.
+                if (result == MessageBoxResult.Yes && StartElevatedCopy())
                 {
-                    // UseShellExecute must be true for the runas verb to trigger the elevation
-                    // prompt.
-                    ProcessStartInfo startInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName)
-                    {
-                        UseShellExecute = true,
-                        Verb = "runas" // Ask for elevation
-                    };
-
-                    try
-                    {
-                        // A declined elevation prompt throws here. The message is shown and the
-                        // app still shuts down on the next line.
-                        Process.Start(startInfo);
-                    }
-                    catch (Exception)
-                    {
-                        MessageBox.Show("L'applicazione richiede privilegi di amministratore per funzionare correttamente.", "Permessi necessari", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    }
-
-                    // Shutdown runs whether or not the elevated copy started, which is the data
-                    // loss the earlier prompt warns about.
                     Application.Current.Shutdown();
                 }
             }
         }
+
+        /// <summary>
+        /// Starts a copy of the program with administrator rights; false when it did not start.
+        /// </summary>
+        private static bool StartElevatedCopy()
+        {
+            // UseShellExecute must be true for the runas verb to trigger the elevation
+            // prompt.
+            ProcessStartInfo startInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName)
+            {
+                UseShellExecute = true,
+                Verb = "runas" // Ask for elevation
+            };
+
+            try
+            {
+                // A declined elevation prompt throws here.
+                Process.Start(startInfo);
+                return true;
+            }
+            catch (Exception)
+            {
+                MessageBox.Show("L'applicazione richiede privilegi di amministratore per funzionare correttamente.", "Permessi necessari", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return false;
+            }
+        }
+
         private async void UpdateAvailable_Click(object sender, RoutedEventArgs e)
         {
             bool updateAvailable = await Functions.UpdateAvailable(_applicationReleaseDate);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
@@ -11,9 +12,12 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
-using RemoteSysManager.Services;
+using System.Windows.Media;
+using Newtonsoft.Json.Linq;
+using RemoteSysManager.Commands;
 using RemoteSysManager.Utils;
 using RemoteSysManager.Views;
 using RemoteSysManager.Windows;
@@ -22,6 +26,613 @@ namespace RemoteSysManager
 {
     public partial class MainWindow : Window
     {
+        #region Fields
+
+        /// <summary>
+        /// How many hosts the Add hosts dialog accepts at once without a licence.
+        /// </summary>
+        private const int UnlicensedMaxHosts = 10;
+
+        /// <summary>
+        /// The main window, set when it is built; the dialogs and command classes read it.
+        /// </summary>
+        public static MainWindow? Instance;
+
+        /// <summary>
+        /// How many hosts the Add hosts dialog accepts at once; int.MaxValue once a licence is
+        /// verified.
+        /// </summary>
+        public int maxHosts = UnlicensedMaxHosts;
+
+        /// <summary>
+        /// The ExecuteActionsOnPublicAddresses setting, read again before each action.
+        /// </summary>
+        public bool executeActionsOnPublicAddresses;
+
+        /// <summary>
+        /// Hosts waiting for a deployment or copy. Every access locks the list itself.
+        /// </summary>
+        public List<Host> DeploymentQueue = new List<Host>();
+
+        /// <summary>
+        /// The commands of each section by its name, Quick Access included.
+        /// </summary>
+        internal readonly Dictionary<string, ObservableCollection<Command>> _actionsBySection = new Dictionary<string, ObservableCollection<Command>>();
+
+        private readonly AppStateManager _appStateManager = new AppStateManager();
+
+        /// <summary>
+        /// The context menu of every host grid, from the window's resources.
+        /// </summary>
+        internal ContextMenu DataGridContextMenu = null!;
+
+        /// <summary>
+        /// Every line of the session log; SessionLog shows those that match FilterHosts.
+        /// </summary>
+        private string fullSessionLog = string.Empty;
+
+        private bool isRemoveHostsButtonClickedAssigned;
+        private bool isAddGridButtonClickedAssigned;
+        private bool isDeleteGridButtonClickedAssigned;
+
+        /// <summary>
+        /// The running pings by the PingGuid of their host.
+        /// </summary>
+        private readonly Dictionary<string, PingCommand> _pingCommands = new Dictionary<string, PingCommand>();
+
+        #endregion
+
+        #region Start and Exit
+
+        public MainWindow()
+        {
+            // Checked before the window is built, so a copy that an elevated one replaces neither
+            // shows nor saves anything.
+            if (IsSettingOn(_appStateManager.LoadAppSettings(), "StartAsAdmin") && !Functions.IsRunningAsAdmin() && StartElevatedCopy())
+            {
+                Application.Current.Shutdown();
+                return;
+            }
+
+            InitializeComponent();
+            Instance = this;
+            // Window resources are built on first use; this also wires the menu's Opened handler.
+            DataGridContextMenu = (ContextMenu)FindResource(nameof(DataGridContextMenu));
+
+            try
+            {
+                _appStateManager.LoadAppState();
+            }
+            catch (Exception)
+            {
+                _appStateManager.LoadDefaultAppState();
+            }
+
+            // The full version's handlers replace these once the licence is verified.
+            RemoveHostsButton.Click += DisabledButton_Click;
+            AddGridButton.Click += DisabledButton_Click;
+            DeleteGridButton.Click += DisabledButton_Click;
+            CheckLicense();
+        }
+
+        /// <summary>
+        /// The full version needs a licence file valid for this release whose activation the
+        /// licensing service confirms.
+        /// </summary>
+        private async void CheckLicense()
+        {
+            if (await LicenseManager.CheckLicenseFile(false, _applicationReleaseDate) && await LicenseManager.VerifyLicenseActivation())
+            {
+                EnableFullVersion();
+            }
+        }
+
+        private void DisabledButton_Click(object sender, RoutedEventArgs e)
+        {
+            MessageBox.Show("This feature is available in the full version only.", "Full version", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+
+        /// <summary>
+        /// A boolean setting is on only when it is saved as true.
+        /// </summary>
+        private static bool IsSettingOn(JObject? settings, string name)
+        {
+            return settings?[name]?.Value<bool>() == true;
+        }
+
+        private void Window_Closing(object? sender, CancelEventArgs e)
+        {
+            _appStateManager.SaveAppState();
+            StopAllPings();
+            App app = (App)Application.Current;
+            app.CancelAllDeploymentCommands();
+            app.CancelAllCopies();
+
+            if (IsSettingOn(_appStateManager.LoadAppSettings(), "DeleteTrustedHosts") && Functions.IsRunningAsAdmin())
+            {
+                using (PowerShell ps = PowerShell.Create())
+                {
+                    ps.AddScript("Clear-Item -Path WSMan:\\localhost\\Client\\TrustedHosts -Force").Invoke();
+                }
+            }
+        }
+
+        #endregion
+
+        #region Session Log
+
+        /// <summary>
+        /// The log action of every command class, safe from any thread: on the UI thread the line
+        /// goes to the full log and, when it matches the filter, to SessionLog.
+        /// </summary>
+        public void LogToSession(string message, string host, string command)
+        {
+            Dispatcher.BeginInvoke(() =>
+            {
+                string line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{host}] {command}: {message}";
+                fullSessionLog += line + "\n";
+                if (line.Contains(FilterHosts.Text.Trim(), StringComparison.OrdinalIgnoreCase))
+                {
+                    SessionLog.AppendText(line + "\n");
+                    SessionLog.ScrollToEnd();
+                }
+            });
+        }
+
+        #endregion
+
+        #region Host Grids
+
+        /// <summary>
+        /// The DataGrid of the selected grid tab, or null.
+        /// </summary>
+        public DataGrid? GetCurrentTable()
+        {
+            return (MainTabControl.SelectedItem as TabItem)?.Content as DataGrid;
+        }
+
+        /// <summary>
+        /// Adds a grid tab holding hosts and selects it.
+        /// </summary>
+        internal DataGrid AddHostGrid(string name, IEnumerable<Host> hosts)
+        {
+            DataGrid dataGrid = new DataGrid
+            {
+                AutoGenerateColumns = false,
+                IsReadOnly = true,
+                CanUserAddRows = false,
+                ItemsSource = new ObservableCollection<Host>(hosts),
+                ContextMenu = DataGridContextMenu,
+                ColumnHeaderStyle = (Style)FindResource("HostsColumnHeaderStyle")
+            };
+            dataGrid.SelectionChanged += HostsDataGrid_SelectionChanged;
+            EnsureDataGridColumnExists(dataGrid, "Host", "HostAddress");
+
+            TabItem tab = new TabItem { Header = name, Content = dataGrid };
+            MainTabControl.Items.Add(tab);
+            MainTabControl.SelectedItem = tab;
+            return dataGrid;
+        }
+
+        /// <summary>
+        /// Adds a text column bound to the Host property bindingPath, unless the grid has a column
+        /// with that header. The cells of the columns keyed in Host.CommandStyles take their font
+        /// and colour from it.
+        /// </summary>
+        public void EnsureDataGridColumnExists(DataGrid? dataGrid, string header, string bindingPath)
+        {
+            if (dataGrid == null || dataGrid.Columns.Any(column => column.Header?.ToString() == header))
+            {
+                return;
+            }
+
+            DataGridTextColumn newColumn = new DataGridTextColumn { Header = header, Binding = new Binding(bindingPath) };
+            if (header is "Ping Reply" or "Status" or "Port Test")
+            {
+                Style cellStyle = new Style(typeof(TextBlock));
+                cellStyle.Setters.Add(new Setter(TextBlock.ForegroundProperty, new Binding($"CommandStyles[{header}].FontColor")));
+                cellStyle.Setters.Add(new Setter(TextBlock.FontFamilyProperty, new Binding($"CommandStyles[{header}].FontFamily")));
+                cellStyle.Setters.Add(new Setter(TextBlock.FontSizeProperty, new Binding($"CommandStyles[{header}].FontSize")));
+                newColumn.ElementStyle = cellStyle;
+            }
+            dataGrid.Columns.Add(newColumn);
+        }
+
+        /// <summary>
+        /// The nearest visual ancestor of child that is a T, or null.
+        /// </summary>
+        public static T? FindParent<T>(DependencyObject child) where T : DependencyObject
+        {
+            DependencyObject? parent = VisualTreeHelper.GetParent(child);
+            while (parent != null && parent is not T)
+            {
+                parent = VisualTreeHelper.GetParent(parent);
+            }
+            return parent as T;
+        }
+
+        /// <summary>
+        /// The "Add" tab of the dialog appends its hosts to the current grid; the "Add / Replace"
+        /// tab replaces the grid's hosts with them.
+        /// </summary>
+        private void AddHostsButton_Click(object sender, RoutedEventArgs e)
+        {
+            AddHosts addHosts = new AddHosts();
+            if (addHosts.ShowDialog() == true && GetCurrentTable()?.ItemsSource is ObservableCollection<Host> hosts)
+            {
+                if (addHosts.AddHostsTabControl.SelectedIndex == 1)
+                {
+                    hosts.Clear();
+                }
+                foreach (string hostAddress in addHosts.ValidHosts)
+                {
+                    hosts.Add(new Host { HostAddress = hostAddress });
+                }
+                CurrentGridItemsCountTextblock.Text = $"Total hosts: {hosts.Count}";
+                _appStateManager.SaveAppState();
+            }
+        }
+
+        private void RemoveHostsButton_Click(object sender, RoutedEventArgs e)
+        {
+            DataGrid? dataGrid = GetCurrentTable();
+            if (dataGrid?.ItemsSource is ObservableCollection<Host> hosts)
+            {
+                foreach (Host host in dataGrid.SelectedItems.Cast<Host>().ToList())
+                {
+                    hosts.Remove(host);
+                }
+                _appStateManager.SaveAppState();
+            }
+        }
+
+        private void AddGridButton_Click(object sender, RoutedEventArgs e)
+        {
+            string? gridName = AskValue("Grid name:")?.Trim();
+            if (!string.IsNullOrEmpty(gridName))
+            {
+                AddHostGrid(gridName, []);
+                _appStateManager.SaveAppState();
+            }
+        }
+
+        /// <summary>
+        /// Deletes the current grid with its hosts, but never the last one.
+        /// </summary>
+        private void DeleteGridButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (MainTabControl.Items.Count <= 1)
+            {
+                MessageBox.Show("The last grid cannot be deleted.", "Delete grid", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            if (MainTabControl.SelectedItem is TabItem tab
+                && MessageBox.Show($"Delete the grid \"{tab.Header}\" and its hosts?", "Delete grid", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
+            {
+                MainTabControl.Items.Remove(tab);
+                MainTabControl.SelectedIndex = 0;
+                _appStateManager.SaveAppState();
+            }
+        }
+
+        /// <summary>
+        /// Asks for one value; null when the question is cancelled.
+        /// </summary>
+        private static string? AskValue(string label)
+        {
+            TextInput textInput = new TextInput("", label);
+            return textInput.ShowDialog() == true ? textInput.ResponseText : null;
+        }
+
+        #endregion
+
+        #region Execute Commands
+
+        /// <summary>
+        /// Click handler of every command button and menu item, whose Tag is the Command: runs it
+        /// on each selected host of the current grid. Deployments and copies go through
+        /// DeploymentQueue.
+        /// </summary>
+        private async void ExecuteCommand(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.Tag is not Command command)
+            {
+                return;
+            }
+
+            DataGrid? dataGrid = GetCurrentTable();
+            List<Host> hosts = dataGrid?.SelectedItems.Cast<Host>().ToList() ?? [];
+            if (hosts.Count == 0)
+            {
+                MessageBox.Show("Please select at least one host.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            JObject? settings = _appStateManager.LoadAppSettings();
+            executeActionsOnPublicAddresses = IsSettingOn(settings, "ExecuteActionsOnPublicAddresses");
+            bool isPasswordEncrypted = IsSettingOn(settings, "PasswordEncryption");
+            // The Settings window's defaults; a value below 1 counts as 1. The delay between hosts
+            // is in milliseconds.
+            int maxConcurrentCommands = Math.Max(1, (int?)settings?["MaxConcurrentCommands"] ?? 30);
+            int maxConcurrentDeployments = Math.Max(1, (int?)settings?["MaxConcurrentDeployments"] ?? 10);
+            int actionsDelay = Math.Max(0, (int?)settings?["ActionsDelay"] ?? 0);
+            App app = (App)Application.Current;
+
+            (Func<Host, Task>? action, string? columnHeader, string? bindingPath) = command.CommandType switch
+            {
+                "PowerShell" or "CMD" => (host => RunShellCommand(host, command.Name, command.CommandText, command.CommandType == "CMD", isPasswordEncrypted, false, false), "Output", "CommandOutput"),
+                "Deployment" => (async host =>
+                {
+                    DeploymentCommand deployment = await Task.Run(() => new DeploymentCommand(host, LogToSession, Dispatcher, CommandLog, command.Name, command.DeploymentFilePath, command.DeploymentParameters, command.CopyDeploymentFolder, command.LeaveDeploymentFolder, command.RetrieveDeploymentConsoleOutput, command.DeploymentWorkingDirectory, isPasswordEncrypted, command.DeploymentDelay));
+                    app.RegisterDeploymentCommand(deployment);
+                    try
+                    {
+                        await Task.Run(deployment.ExecuteDeploymentCommandAsync);
+                    }
+                    finally
+                    {
+                        app.UnregisterDeploymentCommand(deployment);
+                    }
+                }, "Output", "CommandOutput"),
+                "Copy" => (async host =>
+                {
+                    Copy copy = new Copy(host, LogToSession, Dispatcher, command, isPasswordEncrypted);
+                    app.RegisterCopy(copy);
+                    try
+                    {
+                        await Task.Run(copy.ExecuteCopyAsync);
+                    }
+                    finally
+                    {
+                        app.UnregisterCopy(copy);
+                    }
+                }, "Output", "CommandOutput"),
+                "Embedded" => GetEmbeddedAction(command.Name, isPasswordEncrypted),
+                _ => ((Func<Host, Task>?)null, (string?)null, (string?)null)
+            };
+
+            if (action == null)
+            {
+                return;
+            }
+
+            if (columnHeader != null && bindingPath != null)
+            {
+                EnsureDataGridColumnExists(dataGrid, columnHeader, bindingPath);
+            }
+
+            int maxConcurrent = maxConcurrentCommands;
+            if (command.CommandType is "Deployment" or "Copy")
+            {
+                maxConcurrent = maxConcurrentDeployments;
+                lock (DeploymentQueue)
+                {
+                    DeploymentQueue.AddRange(hosts);
+                }
+                Func<Host, Task> startQueued = action;
+                action = host =>
+                {
+                    // A host that Stop Deployment or Cancel took out of the queue does not start.
+                    lock (DeploymentQueue)
+                    {
+                        if (!DeploymentQueue.Remove(host))
+                        {
+                            return Task.CompletedTask;
+                        }
+                    }
+                    return startQueued(host);
+                };
+            }
+
+            await RunOnHostsAsync(hosts, maxConcurrent, actionsDelay, command.Name, action);
+        }
+
+        /// <summary>
+        /// The built-in action named name and the column its result goes to. A value the action
+        /// needs is asked once here; a cancelled question gives no action.
+        /// </summary>
+        private (Func<Host, Task>? Action, string? ColumnHeader, string? BindingPath) GetEmbeddedAction(string name, bool isPasswordEncrypted)
+        {
+            switch (name)
+            {
+                case "Ping":
+                    return (host => { StartPing(host); return Task.CompletedTask; }, "Ping Reply", "PingReply");
+                case "Stop ping":
+                    return (host => { StopPing(host); return Task.CompletedTask; }, null, null);
+                case "Hostname":
+                    return (host => Task.Run(() => new GetHostnameCommand(host, LogToSession, Dispatcher).GetHostnameAsync()), "Hostname", "Hostname");
+                case "Tracert":
+                    string? parameters = AskValue("Tracert parameters (may be empty):");
+                    return (parameters == null ? null : host => Task.Run(() => new Tracert(host, LogToSession, Dispatcher, CommandLog).ExecuteTracertAsync(parameters)), "Tracert", "Tracert");
+                case "Port test":
+                    string? port = AskValue("Port:");
+                    return (port == null ? null : host => Task.Run(() => new PortTest(host, LogToSession, Dispatcher).ExecutePortTestAsync(port)), "Port Test", "PortTest");
+                case "Speed test":
+                    return (host => Task.Run(() => new LanSpeedTest(host, LogToSession, Dispatcher, isPasswordEncrypted).ExecuteSpeedTest()), "Speed Test", "SpeedTest");
+                case "Remote desktop":
+                    return (host => Task.Run(() => new RemoteDesktop(host, LogToSession, Dispatcher).OpenRdpConnection()), null, null);
+                case "PowerShell session":
+                    return (host => Task.Run(() => new PowershellSession(host, LogToSession, Dispatcher, isPasswordEncrypted).StartSession()), null, null);
+                case "Telnet":
+                    return (host => Task.Run(() => new Telnet(host, LogToSession, Dispatcher).StartTelnet()), null, null);
+                case "Services":
+                case "Disk":
+                case "Event":
+                case "Shares":
+                case "Computer":
+                    return (host => Task.Run(() => new MmcLauncher(host, LogToSession, Dispatcher, name).LaunchMmc()), null, null);
+                case "Mac Address":
+                    return (host => RunShellCommand(host, name, $"Get-CimInstance -ClassName Win32_NetworkAdapterConfiguration -Filter 'IPEnabled=True' -ComputerName '{host.HostAddress.Replace("'", "''")}' | Select-Object -ExpandProperty MACAddress", false, isPasswordEncrypted, true, true), "Mac Address", "MacAddress");
+                case "Logged Users":
+                    return (host => RunShellCommand(host, name, $"quser '/server:{host.HostAddress.Replace("'", "''")}'", false, isPasswordEncrypted, true, true), "Logged Users", "LoggedUsers");
+                case "Shares visible":
+                    return (host => RunShellCommand(host, name, $"net view '\\\\{host.HostAddress.Replace("'", "''")}'", false, isPasswordEncrypted, true, true), "Output", "CommandOutput");
+                case "Query":
+                case "Start":
+                case "Stop":
+                case "Restart":
+                    // ShellCommand reads the service name from the third word of the command.
+                    string? service = AskValue("Service name:");
+                    string verb = name == "Query" ? "Get" : name;
+                    return (service == null ? null : host => RunShellCommand(host, name, $"{verb}-Service -Name \"{service}\"", false, isPasswordEncrypted, true, false), "Output", "CommandOutput");
+                case "Terminate":
+                    string? process = AskValue("Process name:");
+                    return (process == null ? null : host => RunShellCommand(host, name, $"Stop-Process -Name \"{process}\" -Force", false, isPasswordEncrypted, true, false), "Output", "CommandOutput");
+                default:
+                    return (null, null, null);
+            }
+        }
+
+        private Task RunShellCommand(Host host, string commandName, string commandText, bool useCmd, bool isPasswordEncrypted, bool isEmbedded, bool isLocal)
+        {
+            return Task.Run(() => new ShellCommand(host, LogToSession, Dispatcher, commandName, commandText, useCmd, CommandLog, isPasswordEncrypted, isEmbedded, isLocal).ExecuteCommandAsync());
+        }
+
+        /// <summary>
+        /// Starts action for each host in turn, at most maxConcurrent at once and delayMs apart. A
+        /// failure is logged for its host and the others go on.
+        /// </summary>
+        private async Task RunOnHostsAsync(List<Host> hosts, int maxConcurrent, int delayMs, string commandName, Func<Host, Task> action)
+        {
+            using SemaphoreSlim throttle = new SemaphoreSlim(maxConcurrent);
+            List<Task> running = new List<Task>();
+            foreach (Host host in hosts)
+            {
+                await throttle.WaitAsync();
+                running.Add(RunOnHostAsync(host));
+                if (delayMs > 0)
+                {
+                    await Task.Delay(delayMs);
+                }
+            }
+            await Task.WhenAll(running);
+
+            async Task RunOnHostAsync(Host host)
+            {
+                try
+                {
+                    await action(host);
+                }
+                catch (Exception ex)
+                {
+                    LogToSession("Error: " + ex.Message, host.HostAddress, commandName);
+                }
+                finally
+                {
+                    throttle.Release();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Starts, or restarts, the ping that the host's PingGuid names.
+        /// </summary>
+        private void StartPing(Host host)
+        {
+            if (!_pingCommands.TryGetValue(host.PingGuid ?? "", out PingCommand? pingCommand))
+            {
+                pingCommand = new PingCommand(host, LogToSession, Dispatcher);
+                host.PingGuid = Guid.NewGuid().ToString();
+                _pingCommands[host.PingGuid] = pingCommand;
+            }
+            pingCommand.StartPing();
+        }
+
+        private void StopPing(Host host)
+        {
+            if (_pingCommands.Remove(host.PingGuid ?? "", out PingCommand? pingCommand))
+            {
+                pingCommand.StopPing();
+            }
+            host.PingGuid = "";
+        }
+
+        /// <summary>
+        /// Stops every ping and clears the hosts' PingGuid.
+        /// </summary>
+        private void StopAllPings()
+        {
+            foreach (PingCommand pingCommand in _pingCommands.Values)
+            {
+                pingCommand.StopPing();
+            }
+            _pingCommands.Clear();
+
+            foreach (Host host in GetAllDataGrids().SelectMany(dataGrid => dataGrid.Items.OfType<Host>()))
+            {
+                host.PingGuid = "";
+            }
+        }
+
+        #endregion
+
+        #region Sections
+
+        /// <summary>
+        /// Asks a name and adds an empty section with its tab and Actions submenu. An empty name or
+        /// one in use is refused.
+        /// </summary>
+        private void AddNewSection()
+        {
+            string? sectionName = AskValue("Section name:")?.Trim();
+            if (sectionName == null)
+            {
+                return;
+            }
+
+            if (sectionName == "" || _actionsBySection.ContainsKey(sectionName))
+            {
+                MessageBox.Show("Please enter a name that no other section uses.", "Add section", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            AddSectionTab(sectionName);
+            UpdateSectionsWithCommands(new Dictionary<string, ObservableCollection<Command>>(_actionsBySection) { [sectionName] = [] });
+        }
+
+        /// <summary>
+        /// Adds the tab (a ScrollViewer holding a WrapPanel) and the Actions submenu of a section
+        /// that has none; UpdateSectionsWithCommands fills both.
+        /// </summary>
+        internal void AddSectionTab(string sectionName)
+        {
+            if (DynamicTabControlCommands.Items.OfType<TabItem>().Any(tab => tab.Tag?.ToString() == sectionName))
+            {
+                return;
+            }
+
+            DynamicTabControlCommands.Items.Add(new TabItem
+            {
+                Header = sectionName,
+                Tag = sectionName,
+                Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = new WrapPanel() }
+            });
+            ActionsMenu.Items.Insert(ActionsMenu.Items.IndexOf(AddSectionMenuItem), new MenuItem { Header = sectionName });
+        }
+
+        /// <summary>
+        /// Opens the editor of the section named in the item's Tag; OK applies every section and
+        /// Quick Access, Cancel changes nothing.
+        /// </summary>
+        private void ManageCommands_Click(object sender, RoutedEventArgs e)
+        {
+            if ((sender as MenuItem)?.Tag?.ToString() is not string sectionName || !_actionsBySection.ContainsKey(sectionName))
+            {
+                return;
+            }
+
+            ManageCommands editor = new ManageCommands(sectionName, _actionsBySection);
+            if (editor.ShowDialog() == true)
+            {
+                _actionsBySection["Quick Access"] = editor.UpdatedSections["Quick Access"];
+                UpdateSectionsWithCommands(editor.UpdatedSections);
+                UpdateQuickAccessCommands(_actionsBySection["Quick Access"]);
+            }
+        }
+
+        #endregion
+
         #region Command Management
 
         /// <summary>
@@ -58,7 +669,7 @@ namespace RemoteSysManager
         /// Rebuilds the Quick Access buttons and menu from selectedCommands. A null or empty list
         /// only shows a placeholder label and leaves the stored Quick Access list unchanged.
         /// </summary>
-        private void UpdateQuickAccessCommands(ObservableCollection<Command>? selectedCommands)
+        internal void UpdateQuickAccessCommands(ObservableCollection<Command>? selectedCommands)
         {
             // Clear existing children in the Quick Access section
             QuickAccessWrapPanel.Children.Clear();
@@ -197,8 +808,15 @@ namespace RemoteSysManager
                     DynamicTabControlCommands.Items.Remove(tabToRemove);
                 }
 
-                // The section's menu entry in ActionsMenu is not removed here; only the tab and
-                // the dictionary entry are.
+                // The section's submenu in ActionsMenu goes with its tab.
+                var menuToRemove = ActionsMenu.Items.OfType<MenuItem>()
+                    .FirstOrDefault(m => m.Header.ToString() == tabName);
+
+                if (menuToRemove != null)
+                {
+                    ActionsMenu.Items.Remove(menuToRemove);
+                }
+
                 this._actionsBySection.Remove(tabName);
             }
 

@@ -399,12 +399,17 @@ namespace RemoteSysManager.Commands
                 var output = await ExecuteRemoteCommand(remoteFilePath, remoteFolderPath, fileName, fileExtension);
                 string commandOutput = output;
 
-                // An unsupported extension still leaves the copied folder in place, because
-                // deletion only happens in the else branch.
+                // An unsupported extension runs nothing, and the copied folder is deleted as after
+                // a run.
                 if (commandOutput.StartsWith("Unsupported file type"))
                 {
                     _host.CommandOutput = commandOutput;
                     Log(commandOutput);
+
+                    if (!_leaveDeploymentFolder)
+                    {
+                        DeleteRemoteFolder(destinationFolderPath);
+                    }
                 }
                 else
                 {

@@ -153,22 +153,17 @@ namespace RemoteSysManager.Commands
                     {
                         if (File.Exists(localFilePath)) File.Delete(localFilePath);
                         if (File.Exists(localFilePath + ".copy")) File.Delete(localFilePath + ".copy");
-                        // The remote existence check runs as the current user, so with alternate
-                        // credentials it may not see the file.
-                        if (File.Exists(remoteFilePath))
+                        // The remote file is checked and deleted under the same account that wrote it.
+                        if (_customCredentials)
                         {
-                            if (_customCredentials)
+                            Impersonation.RunAsUser(_host.Username!, _host.Domain!, _password!, delegate ()
                             {
-                                Impersonation.RunAsUser(_host.Username!, _host.Domain!, _password!, delegate ()
-                                {
-                                    File.Delete(remoteFilePath);
-                                });
-                            }
-                            else
-                            {
-                                File.Delete(remoteFilePath);
-                            }
-
+                                if (File.Exists(remoteFilePath)) File.Delete(remoteFilePath);
+                            });
+                        }
+                        else if (File.Exists(remoteFilePath))
+                        {
+                            File.Delete(remoteFilePath);
                         }
                     }
                     catch (Exception cleanupEx)

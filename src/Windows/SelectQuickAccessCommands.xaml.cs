@@ -38,12 +38,9 @@ namespace RemoteSysManager.Windows
             // Update the IsSelected property for each command
             foreach (var cmd in _commands)
             {
-                // Only sets ticks and never clears them, so commands outside quick access keep
-                // whatever IsSelected they arrived with.
-                if (quickAccessDict.ContainsKey(cmd.Name ?? string.Empty))
-                {
-                    cmd.IsSelected = true;
-                }
+                // Ticked exactly when the command is in Quick Access, so a tick left by a cancelled
+                // dialog is cleared.
+                cmd.IsSelected = quickAccessDict.ContainsKey(cmd.Name ?? string.Empty);
             }
 
             // Bind the ObservableCollection directly to the ListBox
