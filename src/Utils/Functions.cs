@@ -16,11 +16,6 @@ namespace RemoteSysManager.Utils
         private static readonly HttpClient _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
 
         /// <summary>
-        /// Address of the vendor's download page, opened from the update notice.
-        /// </summary>
-        public static readonly string DownloadUrl = LicenseManager._licenseCheckUrl + "download";
-
-        /// <summary>
         /// Places window in the middle of parent. Nothing moves when there is no loaded parent, or
         /// when the window is its own parent (the main window at start).
         /// </summary>

@@ -40,7 +40,8 @@ namespace RemoteSysManager.Windows
 
         private void DownloadButton_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start(new ProcessStartInfo(Functions.DownloadUrl) { UseShellExecute = true });
+            // The vendor's download page.
+            Process.Start(new ProcessStartInfo(LicenseManager._licenseCheckUrl + "download") { UseShellExecute = true });
             Close();
         }
 
