@@ -365,6 +365,7 @@ namespace RemoteSysManager
                 "Deployment" => (async host =>
                 {
                     DeploymentCommand deployment = await Task.Run(() => new DeploymentCommand(host, LogToSession, Dispatcher, CommandLog, command.Name, command.DeploymentFilePath, command.DeploymentParameters, command.CopyDeploymentFolder, command.LeaveDeploymentFolder, command.RetrieveDeploymentConsoleOutput, command.DeploymentWorkingDirectory, isPasswordEncrypted, command.DeploymentDelay));
+                    if (!LeaveDeploymentQueue(host)) return;
                     app.RegisterDeploymentCommand(deployment);
                     try
                     {
@@ -378,6 +379,7 @@ namespace RemoteSysManager
                 "Copy" => (async host =>
                 {
                     Copy copy = new Copy(host, LogToSession, Dispatcher, command, isPasswordEncrypted);
+                    if (!LeaveDeploymentQueue(host)) return;
                     app.RegisterCopy(copy);
                     try
                     {
@@ -413,10 +415,11 @@ namespace RemoteSysManager
                 Func<Host, Task> startQueued = action;
                 action = host =>
                 {
-                    // A host that Stop Deployment or Cancel took out of the queue does not start.
+                    // A host that Stop Deployment or Cancel took out of the queue does not start; it
+                    // leaves the queue only as its job is registered (LeaveDeploymentQueue).
                     lock (DeploymentQueue)
                     {
-                        if (!DeploymentQueue.Remove(host))
+                        if (!DeploymentQueue.Contains(host))
                         {
                             return Task.CompletedTask;
                         }
@@ -481,6 +484,18 @@ namespace RemoteSysManager
                     return (process == null ? null : host => RunShellCommand(host, name, $"Stop-Process -Name \"{process}\" -Force", false, isPasswordEncrypted, true, false), "Output", "CommandOutput");
                 default:
                     return (null, null, null);
+            }
+        }
+
+        /// <summary>
+        /// Takes host out of DeploymentQueue as its job is registered (both on the UI thread, as
+        /// Stop Deployment is); false when Stop Deployment or Cancel took it out first.
+        /// </summary>
+        private bool LeaveDeploymentQueue(Host host)
+        {
+            lock (DeploymentQueue)
+            {
+                return DeploymentQueue.Remove(host);
             }
         }
 

@@ -293,10 +293,10 @@ namespace RemoteSysManager.Commands
         private async Task CopyFileAsync(string sourceFilePath, string destinationFilePath, CancellationToken cancellationToken)
         {
             using (FileStream sourceStream = new FileStream(sourceFilePath, FileMode.Open, FileAccess.Read))
-            using (FileStream destinationStream = new FileStream(destinationFilePath, FileMode.CreateNew, FileAccess.Write))
+            using (FileStream destinationStream = new FileStream(destinationFilePath, FileMode.Create, FileAccess.Write))
             {
-                // Uses an 80 KB buffer. FileMode.CreateNew throws if the target file already
-                // exists, which the unique folder name per run is meant to prevent.
+                // Uses an 80 KB buffer. FileMode.Create replaces a file already there, so a Copy
+                // run again overwrites its target; a deployment still copies into a new folder.
                 await sourceStream.CopyToAsync(destinationStream, 81920, cancellationToken);
             }
         }
@@ -390,6 +390,8 @@ namespace RemoteSysManager.Commands
             {
                 if (sourcePath != null && !await CopyItemsAsync(sourcePath, destinationPath, _copyDeploymentFolder, _cancellationTokenSource.Token))
                 {
+                    // A stopped copy is reported by the cancellation catch below, not as a failure.
+                    _cancellationTokenSource.Token.ThrowIfCancellationRequested();
                     _host.CommandOutput = "Failed to copy files to remote host.";
                     Log("Failed to copy files to remote host.");
                     return;
