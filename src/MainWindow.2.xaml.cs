@@ -220,8 +220,9 @@ namespace RemoteSysManager
 
                 if (saveFileDialog.ShowDialog() == true)
                 {
-                    // overwrite is true, so an existing target file is replaced without asking. A
-                    // missing appState.json throws, and the catch below reports it.
+                    // The state is saved first, so the copy holds what is shown now. overwrite is
+                    // true, so an existing target file is replaced without asking.
+                    _appStateManager.SaveAppState();
                     File.Copy(appStatePath, saveFileDialog.FileName, true);
                     MessageBox.Show("Configurazione esportata con successo!", "Esportazione Configurazione", MessageBoxButton.OK, MessageBoxImage.Information);
                 }

@@ -566,7 +566,7 @@ namespace RemoteSysManager
         /// <summary>
         /// Stops every ping and clears the hosts' PingGuid.
         /// </summary>
-        private void StopAllPings()
+        internal void StopAllPings()
         {
             foreach (PingCommand pingCommand in _pingCommands.Values)
             {
@@ -947,12 +947,24 @@ namespace RemoteSysManager
                     }
                 }
 
-                // The combined output is rebuilt only while its tab is visible. Switching tabs
-                // rebuilds it in MainTabControl_SelectionChanged.
+                // The combined output is rebuilt only while its tab is visible. Switching grid
+                // tabs or opening the Output tab rebuilds it (MainTabControl_SelectionChanged,
+                // OutputTabControl_SelectionChanged).
                 if (this.CommandOutputTab.IsSelected)
                 {
                     this.UpdateCombinedOutput(dataGrid);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Opening the Output tab shows the output of the current grid's selected hosts.
+        /// </summary>
+        private void OutputTabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (CommandOutputTab.IsSelected && GetCurrentTable() is DataGrid dataGrid)
+            {
+                UpdateCombinedOutput(dataGrid);
             }
         }
 

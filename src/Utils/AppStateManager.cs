@@ -117,6 +117,8 @@ namespace RemoteSysManager.Utils
         {
             MainWindow window = MainWindow.Instance!;
 
+            // The pings of the hosts shown until now would go on unseen and out of Stop ping's reach.
+            window.StopAllPings();
             window.MainTabControl.Items.Clear();
             foreach (var grid in grids)
             {
