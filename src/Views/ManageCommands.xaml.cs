@@ -98,7 +98,7 @@ namespace RemoteSysManager.Views
                 return;
             }
             // Quick Access and the saved state find a command by its name, so each name is used once.
-            IEnumerable<string> otherNames = _actionsBySection.Where(section => section.Key != _sectionName && section.Key != "Quick Access").SelectMany(section => section.Value.Select(command => command.Name));
+            HashSet<string> otherNames = _actionsBySection.Where(section => section.Key != _sectionName && section.Key != "Quick Access").SelectMany(section => section.Value.Select(command => command.Name)).ToHashSet();
             if (_commands.Select(command => command.Name).Distinct().Count() < _commands.Count || _commands.Any(command => otherNames.Contains(command.Name)))
             {
                 MessageBox.Show("Every command needs a name of its own, in this section and in the others.", "Edit section", MessageBoxButton.OK, MessageBoxImage.Warning);
