@@ -489,9 +489,9 @@ namespace RemoteSysManager
 
         /// <summary>
         /// Takes host out of DeploymentQueue as its job is registered (both on the UI thread, as
-        /// Stop Deployment is); false when Stop Deployment or Cancel took it out first.
+        /// Stop Deployment is), or as a Copy is cancelled; false when it was out already.
         /// </summary>
-        private bool LeaveDeploymentQueue(Host host)
+        internal bool LeaveDeploymentQueue(Host host)
         {
             lock (DeploymentQueue)
             {

@@ -39,11 +39,7 @@ namespace RemoteSysManager.Commands
         public void Cancel()
         {
             _cancellationTokenSource.Cancel();
-            MainWindow mainWindow = (MainWindow)System.Windows.Application.Current.MainWindow;
-            lock (mainWindow.DeploymentQueue)
-            {
-                mainWindow.DeploymentQueue.Remove(_host);
-            }
+            ((MainWindow)System.Windows.Application.Current.MainWindow).LeaveDeploymentQueue(_host);
         }
 
         public async Task ExecuteCopyAsync()
