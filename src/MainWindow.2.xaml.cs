@@ -65,8 +65,6 @@ namespace RemoteSysManager
                             catch (Exception)
                             {
                             }
-                            // Domain may be null here, and credentials[2].ToString() below would
-                            // then throw a NullReferenceException.
                             credentials = [selectedHost.Username, decryptedPassword, selectedHost.Domain];
                         }
                         else
@@ -82,7 +80,7 @@ namespace RemoteSysManager
                 {
                     // SpecifyCredentials is a class shown by ShowDialog; its constructor receives
                     // username, password and domain in that order.
-                    specifyCredentialsDialog = new SpecifyCredentials(credentials[0].ToString(), credentials[1].ToString(), credentials[2].ToString());
+                    specifyCredentialsDialog = new SpecifyCredentials(credentials[0].ToString(), credentials[1].ToString(), credentials[2]?.ToString());
                 }
                 else
                 {
@@ -250,11 +248,11 @@ namespace RemoteSysManager
                     // The folder is created first because File.Copy does not create missing
                     // directories, for example on a machine that never saved state.
                     Directory.CreateDirectory(Path.GetDirectoryName(appStatePath));
-                    // The imported file replaces the live state before any validation.
-                    // LoadAppState then reads whatever was copied in.
-                    File.Copy(openFileDialog.FileName, appStatePath, true);
+                    // The imported file is read and shown first; one that cannot be read throws
+                    // before it replaces the live state.
+                    _appStateManager.LoadAppState(openFileDialog.FileName);
 
-                    _appStateManager.LoadAppState();
+                    File.Copy(openFileDialog.FileName, appStatePath, true);
 
                     MessageBox.Show("Configurazione importata con successo!", "Importazione Configurazione", MessageBoxButton.OK, MessageBoxImage.Information);
                 }

@@ -364,7 +364,7 @@ namespace RemoteSysManager
                 "PowerShell" or "CMD" => (host => RunShellCommand(host, command.Name, command.CommandText, command.CommandType == "CMD", isPasswordEncrypted, false, false), "Output", "CommandOutput"),
                 "Deployment" => (async host =>
                 {
-                    DeploymentCommand deployment = await Task.Run(() => new DeploymentCommand(host, LogToSession, Dispatcher, CommandLog, command.Name, command.DeploymentFilePath, command.DeploymentParameters, command.CopyDeploymentFolder, command.LeaveDeploymentFolder, command.RetrieveDeploymentConsoleOutput, command.DeploymentWorkingDirectory, isPasswordEncrypted, command.DeploymentDelay));
+                    using DeploymentCommand deployment = await Task.Run(() => new DeploymentCommand(host, LogToSession, Dispatcher, CommandLog, command.Name, command.DeploymentFilePath, command.DeploymentParameters, command.CopyDeploymentFolder, command.LeaveDeploymentFolder, command.RetrieveDeploymentConsoleOutput, command.DeploymentWorkingDirectory, isPasswordEncrypted, command.DeploymentDelay));
                     if (!LeaveDeploymentQueue(host)) return;
                     app.RegisterDeploymentCommand(deployment);
                     try

@@ -60,7 +60,7 @@ namespace RemoteSysManager.Commands
 
             Log($"Copying {sourcePath} to {remoteFolder}");
             // DeploymentCommand's copy brings the impersonation and the cancellation with it.
-            DeploymentCommand copier = new DeploymentCommand(_host, _logAction, _dispatcher, null!, _command.Name, _command.DeploymentFilePath, "", _command.CopyDeploymentFolder, true, false, _command.DeploymentWorkingDirectory, _isPasswordEncrypted, 0);
+            using DeploymentCommand copier = new DeploymentCommand(_host, _logAction, _dispatcher, null!, _command.Name, _command.DeploymentFilePath, "", _command.CopyDeploymentFolder, true, false, _command.DeploymentWorkingDirectory, _isPasswordEncrypted, 0);
             bool copied = await copier.CopyItemsAsync(sourcePath, destinationPath, _command.CopyDeploymentFolder, _cancellationTokenSource.Token);
 
             _host.CommandOutput = copied ? "Copy completed" : _cancellationTokenSource.IsCancellationRequested ? "Copy cancelled." : "Copy failed";

@@ -28,7 +28,7 @@ namespace RemoteSysManager.Commands
     /// PowerShell remoting, and reports the output or exit code on the host row and in the shared
     /// output box. Each instance serves one host and owns its own runspace.
     /// </summary>
-    public class DeploymentCommand
+    public class DeploymentCommand : IDisposable
     {
         private readonly Host _host;
         private readonly Action<string, string, string> _logAction;
@@ -48,6 +48,7 @@ namespace RemoteSysManager.Commands
         private readonly int _deploymentDelay;       
         private readonly Runspace _runspace;
         private readonly PowerShell _ps;
+        private const string RtfHeader = @"{\rtf1\ansi";
         public Host Host => _host;
         
 
@@ -85,6 +86,15 @@ namespace RemoteSysManager.Commands
         private void Log(string message)
         {
             _logAction(message, _host.HostAddress, _commandName);
+        }
+
+        /// <summary>
+        /// Closes the command's runspace once its work is done.
+        /// </summary>
+        public void Dispose()
+        {
+            _ps.Dispose();
+            _runspace.Dispose();
         }
 
         /// <summary>
@@ -490,7 +500,7 @@ namespace RemoteSysManager.Commands
             if (fileExtension == ".msi")
                 script = $"Invoke-Command -ComputerName $deployComputer -ScriptBlock {{ $process = Start-Process -FilePath 'msiexec.exe' -ArgumentList '/i \"{filePath}\" {_deploymentParameters}' -Wait -PassThru; return $process.ExitCode; }}";
             else if (fileExtension == ".ps1")
-                script = $"Invoke-Command -ComputerName $deployComputer -ScriptBlock {{ cd \"{Path.GetDirectoryName(filePath)}\"; Set-ExecutionPolicy Bypass -Scope Process; Start-Sleep -Second {_deploymentDelay}; &\".\\{commandToRun}\" *> {outputPath}; Get-Content {outputPath} -Encoding UTF8 | Out-String; Remove-Item {outputPath} }}";
+                script = $"Invoke-Command -ComputerName $deployComputer -ScriptBlock {{ cd \"{Path.GetDirectoryName(filePath)}\"; Set-ExecutionPolicy Bypass -Scope Process; Start-Sleep -Second {_deploymentDelay}; & \".\\{fileName}\" {_deploymentParameters} *> '{outputPath}'; Get-Content '{outputPath}' -Encoding UTF8 | Out-String; Remove-Item '{outputPath}' }}";
             else
             {
                 // Prefixes the file name inside "Start-Process -FilePath 'x.exe'" with the remote
@@ -625,15 +635,15 @@ namespace RemoteSysManager.Commands
             output = TrimLeadingEmptyLines(output);
 
             StringBuilder rtfBuilder = new StringBuilder();
-            rtfBuilder.Append(@"{\rtf1\ansi");
+            rtfBuilder.Append(RtfHeader);
             rtfBuilder.Append(@"\b\f0 " + EscapeRtf(fileName) + @"\b0\par ");
             rtfBuilder.Append(@"\i " + EscapeRtf(DateTime.Now.ToString()) + @"\i0\par ");
 
             foreach (var line in output.Split(new[] { "\n" }, StringSplitOptions.None))
             {
-                // For .bat output, the remote folder prefix is removed from echoed prompts, and
-                // backslashes are doubled before EscapeRtf runs.
-                string updatedLine = fileExtension == ".bat" ? line.Replace(remoteFolderPath, "").Replace(@"\", @"\\") : line;
+                // For .bat output, the remote folder prefix is removed from echoed prompts;
+                // EscapeRtf then escapes the backslashes.
+                string updatedLine = fileExtension == ".bat" ? line.Replace(remoteFolderPath, "") : line;
                 rtfBuilder.Append(EscapeRtf(updatedLine) + @"\par ");
             }
             rtfBuilder.Append(@"\par }");
@@ -656,19 +666,20 @@ namespace RemoteSysManager.Commands
                 TextRange textRangeParagraph = new TextRange(paragraph.ContentStart, paragraph.ContentEnd);
                 string text = textRangeParagraph.Text;
                 // The host heading is written only if the first paragraph does not already mention
-                // this host, which avoids a duplicate heading for later runs.
+                // this host, which avoids a duplicate heading for later runs. Headings go inside
+                // the group, after the RTF header.
                 if (!text.Contains(_host.HostAddress)) {
 
-                      rtfBuilder.Insert(0, @"\par" + @"\b " + _host.HostAddress + @" \b0" + "\n" + @"\par ");
+                      rtfBuilder.Insert(RtfHeader.Length, @"\par" + @"\b " + _host.HostAddress + @" \b0" + "\n" + @"\par ");
                 }
                 else
                 {
-                    rtfBuilder.Insert(0, @"\par ");
+                    rtfBuilder.Insert(RtfHeader.Length, @"\par ");
                 }
             }
             else
             {
-                rtfBuilder.Insert(0, @"\b " + _host.HostAddress + @" \b0" + "\n" + @"\par ");
+                rtfBuilder.Insert(RtfHeader.Length, @"\b " + _host.HostAddress + @" \b0" + "\n" + @"\par ");
             }
             // Loading into an empty range at ContentEnd appends rather than replaces.
             TextRange textRange = new TextRange(_commandOutputRichTextBox.Document.ContentEnd, _commandOutputRichTextBox.Document.ContentEnd);

@@ -87,7 +87,7 @@ namespace RemoteSysManager.Commands
                     UseShellExecute = true
                 };
 
-                var process = Process.Start(psi);
+                using var process = Process.Start(psi);
 
                 // A synchronous invoke blocks the caller until the log entry is written on the UI
                 // thread.

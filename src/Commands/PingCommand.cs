@@ -91,9 +91,13 @@ namespace RemoteSysManager.Commands
                     });
 
                     // An exception ends the loop for good; a failed reply status only turns the
-                    // text red and keeps pinging.
-                    _host.PingGuid = null;
-                    _cancellationTokenSource?.Cancel();
+                    // text red and keeps pinging. A loop that a restart replaced leaves the new
+                    // one running.
+                    if (_cancellationTokenSource?.Token == cancellationToken)
+                    {
+                        _host.PingGuid = null;
+                        _cancellationTokenSource.Cancel();
+                    }
                     break;
                 }
                 finally

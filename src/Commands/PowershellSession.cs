@@ -17,6 +17,7 @@ namespace RemoteSysManager.Commands
         private readonly bool _isPasswordEncrypted;
         private readonly string? _password;
         private readonly bool _customCredentials;
+        private const string PasswordVariable = "RemoteSysManagerSessionPassword";
 
         public PowershellSession(MainWindow.Host host, Action<string, string, string> logAction, Dispatcher dispatcher, bool isPasswordEncrypted)
         {
@@ -35,7 +36,7 @@ namespace RemoteSysManager.Commands
 
         /// <summary>
         /// Wraps a value as a single-quoted PowerShell literal with embedded quotes escaped, so
-        /// addresses and passwords cannot break the command.
+        /// addresses and user names cannot break the command.
         /// </summary>
         private static string QuoteForPowershell(string? value)
         {
@@ -49,14 +50,13 @@ namespace RemoteSysManager.Commands
             {
                 // The security module is imported by full path so ConvertTo-SecureString is
                 // available even with -NoProfile.
-                var securityModule = Environment.Is64BitOperatingSystem
-                    ? @"C:\Windows\System32\WindowsPowerShell\v1.0\Modules\Microsoft.PowerShell.Security\Microsoft.PowerShell.Security.psd1"
-                    : @"C:\Windows\SysWOW64\WindowsPowerShell\v1.0\Modules\Microsoft.PowerShell.Security\Microsoft.PowerShell.Security.psd1";
+                // System32 holds it on 32-bit and 64-bit Windows alike.
+                var securityModule = @"C:\Windows\System32\WindowsPowerShell\v1.0\Modules\Microsoft.PowerShell.Security\Microsoft.PowerShell.Security.psd1";
 
-                // The password sits in the command as plain text and is converted to a secure
-                // string inside the new process.
+                // The password reaches the new process in its environment (below), not in its
+                // command line, and is removed from there once converted to a secure string.
                 command = $"Import-Module -Name \"{securityModule}\"; " +
-                    $"$password = ConvertTo-SecureString {QuoteForPowershell(_password)} -AsPlainText -Force; " +
+                    $"$password = ConvertTo-SecureString $env:{PasswordVariable} -AsPlainText -Force; Remove-Item Env:{PasswordVariable}; " +
                     $"$credential = New-Object System.Management.Automation.PSCredential ({QuoteForPowershell(_host.Domain + "\\" + _host.Username)}, $password); " +
                     $"Enter-PsSession -ComputerName {QuoteForPowershell(_host.HostAddress)} -Credential $credential";
             }
@@ -67,10 +67,14 @@ namespace RemoteSysManager.Commands
                 Arguments = "-NoProfile -NoExit -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(command)),
                 CreateNoWindow = false
             };
+            if (_customCredentials)
+            {
+                psi.Environment[PasswordVariable] = _password;
+            }
 
             try
             {
-                var process = new Process
+                using var process = new Process
                 {
                     StartInfo = psi
                 };

@@ -39,8 +39,9 @@ namespace RemoteSysManager.Commands
 
             try
             {
-                // The process is not tracked; only a failure to launch it is logged.
-                Process.Start(psi);
+                // The process is not tracked, its handle is released at once; only a failure to
+                // launch it is logged.
+                Process.Start(psi)?.Dispose();
 
                 _dispatcher.Invoke(() =>
                 {

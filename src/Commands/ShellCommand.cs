@@ -38,6 +38,7 @@ namespace RemoteSysManager.Commands
         private readonly bool _isLocal;
         private bool _isLocalWithOutput;
         private PropertyInfo _propertyInfo; // Para rastrear qué propiedad se actualizó
+        private const string RtfHeader = @"{\rtf1\ansi";
 
         public ShellCommand(MainWindow.Host host, Action<string, string, string> logAction, Dispatcher dispatcher, string commandName, string commandToRun, bool useCmd, RichTextBox commandOutputRichTextBox, bool isPasswordEncrypted, bool isEmbedded, bool isLocal)
         {
@@ -214,7 +215,7 @@ namespace RemoteSysManager.Commands
                             else
                             {
                                 // Construir el script remoto con salida redirigida a los archivos temporales
-                                modifiedCommand = $"Invoke-Command -ComputerName '{EscapePsSingleQuoted(_host.HostAddress)}' -ScriptBlock {{ Start-Process -FilePath 'cmd.exe' -ArgumentList '/c {localCommandToDeploy}' -NoNewWindow -Wait -RedirectStandardOutput '{temporalRemoteOutputFilePath}' -RedirectStandardError '{temporalRemoteErrorFilePath}'; Get-Content '{temporalRemoteOutputFilePath}' -Encoding UTF8; Get-Content '{temporalRemoteErrorFilePath}' -Encoding UTF8; Remove-Item '{temporalRemoteOutputFilePath}'; Remove-Item '{temporalRemoteErrorFilePath}'; }}";
+                                modifiedCommand = $"Invoke-Command -ComputerName '{EscapePsSingleQuoted(_host.HostAddress)}' -ScriptBlock {{ Start-Process -FilePath 'cmd.exe' -ArgumentList '/c {EscapePsSingleQuoted(localCommandToDeploy)}' -NoNewWindow -Wait -RedirectStandardOutput '{temporalRemoteOutputFilePath}' -RedirectStandardError '{temporalRemoteErrorFilePath}'; Get-Content '{temporalRemoteOutputFilePath}' -Encoding UTF8; Get-Content '{temporalRemoteErrorFilePath}' -Encoding UTF8; Remove-Item '{temporalRemoteOutputFilePath}'; Remove-Item '{temporalRemoteErrorFilePath}'; }}";
                             }
 
                             // The -Credential parameter is appended to modifiedCommand only after
@@ -273,8 +274,10 @@ namespace RemoteSysManager.Commands
                                 // Decrypt the password
                                 string password = !_isPasswordEncrypted ? _host.Password : DecryptPassword(_host.Password);
 
-                                // Create the credential object
-                                string securePasswordCommand = $"$securePassword = ConvertTo-SecureString '{EscapePsSingleQuoted(password)}' -AsPlainText -Force";
+                                // Create the credential object; the password goes in as a variable,
+                                // never as script text, and the variable is removed once converted.
+                                runspace.SessionStateProxy.SetVariable("shellPassword", password);
+                                string securePasswordCommand = "$securePassword = ConvertTo-SecureString $shellPassword -AsPlainText -Force; Remove-Variable shellPassword";
                                 string credentialCommand = $"$credential = New-Object System.Management.Automation.PSCredential ('{EscapePsSingleQuoted(_host.Domain)}\\{EscapePsSingleQuoted(_host.Username)}', $securePassword)";
 
                                 // Execute the commands to create the credential object
@@ -373,7 +376,7 @@ namespace RemoteSysManager.Commands
             var rtfBuilder = new StringBuilder();
 
             // Add RTF header
-            rtfBuilder.Append(@"{\rtf1\ansi");
+            rtfBuilder.Append(RtfHeader);
 
             if (_isEmbedded)
             {
@@ -428,8 +431,8 @@ namespace RemoteSysManager.Commands
                 rtfBuilder.Append(escapedLine + @"\par ");
             }
 
-            // Add a newline at the end
-            rtfBuilder.Append(@"\par ");
+            // Add a newline at the end and close the group opened by the header
+            rtfBuilder.Append(@"\par }");
 
             // Delete the line endings
             output = Regex.Replace(output, @"\s+", " ").Trim();
@@ -473,14 +476,14 @@ namespace RemoteSysManager.Commands
                 // Check if it contains the hostname
                 if (!textContent.Contains(_host.HostAddress))
                 {
-                    // Add the hostname
-                    rtfBuilder.Insert(0, @"\par" + @"\b " + _host.HostAddress + @" \b0" + "\n" + @"\par ");
+                    // Add the hostname, inside the group after its RTF header
+                    rtfBuilder.Insert(RtfHeader.Length, @"\par" + @"\b " + _host.HostAddress + @" \b0" + "\n" + @"\par ");
                 }
             }
             else
             {
                 // Add the hostname
-                rtfBuilder.Insert(0, @"\b " + _host.HostAddress + @" \b0" + "\n" + @"\par ");
+                rtfBuilder.Insert(RtfHeader.Length, @"\b " + _host.HostAddress + @" \b0" + "\n" + @"\par ");
             }
 
             // Add the RTF content to the RichTextBox
@@ -511,13 +514,13 @@ namespace RemoteSysManager.Commands
                 if (!textContent.Contains(_host.HostAddress))
                 {
                     // Add the hostname
-                    rtfContent.Insert(0, @"\par" + @"\b " + _host.HostAddress + @" \b0" + "\n" + @"\par ");
+                    rtfContent.Insert(RtfHeader.Length, @"\par" + @"\b " + _host.HostAddress + @" \b0" + "\n" + @"\par ");
                 }
             }
             else
             {
                 // Add the hostname
-                rtfContent.Insert(0, @"\b " + _host.HostAddress + @" \b0" + "\n" + @"\par ");
+                rtfContent.Insert(RtfHeader.Length, @"\b " + _host.HostAddress + @" \b0" + "\n" + @"\par ");
             }
 
             // Add the RTF content to the RichTextBox

@@ -110,8 +110,8 @@ namespace RemoteSysManager.Commands
 						
 						// The host address header is inserted only after the history copy is
 						// taken, so the shared panel gets it and the machine's own history does
-						// not.
-						rtfContent.Insert(0, $@"\b {_host.HostAddress} \b0{"\n"}\par ");
+						// not. It goes inside the group, after the RTF header.
+						rtfContent.Insert(@"{\rtf1\ansi".Length, $@"\b {_host.HostAddress} \b0{"\n"}\par ");
 						// An empty range at the document end makes Load append the RTF instead of
 						// replacing earlier output.
 						TextRange textRange = new TextRange(_commandOutputRichTextBox.Document.ContentEnd, _commandOutputRichTextBox.Document.ContentEnd);

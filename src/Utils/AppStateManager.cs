@@ -78,18 +78,20 @@ namespace RemoteSysManager.Utils
         }
 
         /// <summary>
-        /// Shows the saved state, or the default state when none was saved. A file that cannot be
-        /// read throws before anything on screen changes.
+        /// Shows the saved state (or the one in path, such as an imported file), or the default
+        /// state when none was saved. A file that cannot be read throws before anything on screen
+        /// changes.
         /// </summary>
-        public void LoadAppState()
+        public void LoadAppState(string? path = null)
         {
-            if (!File.Exists(_appStatePath))
+            path ??= _appStatePath;
+            if (!File.Exists(path))
             {
                 LoadDefaultAppState();
                 return;
             }
 
-            JObject state = JObject.Parse(File.ReadAllText(_appStatePath));
+            JObject state = JObject.Parse(File.ReadAllText(path));
             var sections = state["Sections"]!.ToObject<Dictionary<string, ObservableCollection<Command>>>()!;
             var quickAccessNames = state["QuickAccess"]!.ToObject<List<string>>()!;
             var grids = state["Grids"]!.Select(grid => (
