@@ -5,7 +5,6 @@ using System.Windows;
 
 using RemoteSysManager.Commands;
 using static RemoteSysManager.MainWindow;
-using System.Collections.Concurrent;
 namespace RemoteSysManager;
 /// <summary>
 /// Interaction logic for App.xaml

@@ -1,24 +1,9 @@
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Net.NetworkInformation;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Web;
 using System.Windows;
 using System.Windows.Media;
 using Newtonsoft.Json;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Management.Automation;
-using System.Management.Automation.Runspaces;
-using System.Collections.Concurrent;
-using System.Management;
-using Microsoft.Win32;
-using System.Windows.Controls;
-using Binding = System.Windows.Data.Binding;
-using Application = System.Windows.Application;
-using DataObject = System.Windows.DataObject;
 
 namespace RemoteSysManager
 {

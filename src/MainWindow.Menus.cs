@@ -6,22 +6,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Security;
 
 using Newtonsoft.Json.Linq;
 
 using RemoteSysManager.Windows;
 using RemoteSysManager.Utils;
-
-using System.Text.Json.Serialization;
-using System.Text.Json;
-using System.ComponentModel.DataAnnotations;
-using System.Security.Cryptography;
-using static RemoteSysManager.MainWindow;
-using System.Windows.Markup;
-using System.Collections;
-using System.CodeDom.Compiler;
 
 namespace RemoteSysManager
 {

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Threading;
-using Action = System.Action;
 
 namespace RemoteSysManager.Commands
 {

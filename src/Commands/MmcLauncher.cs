@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Windows.Threading;
-using Action = System.Action;
 
 namespace RemoteSysManager.Commands
 {

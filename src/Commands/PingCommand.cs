@@ -1,8 +1,6 @@
 using System.Net.NetworkInformation;
-using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Action = System.Action;
 
 namespace RemoteSysManager.Commands
 {

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Action = System.Action;
 
 namespace RemoteSysManager.Commands
 {

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Management.Automation.Language;
 using System.Text;
 using System.Windows.Threading;
-using Action = System.Action;
 
 namespace RemoteSysManager.Commands
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
 using static RemoteSysManager.MainWindow;
 
 namespace RemoteSysManager.Windows

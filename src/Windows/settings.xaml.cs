@@ -2,9 +2,7 @@ using Newtonsoft.Json.Linq;
 using Microsoft.Win32;
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using System.Windows;
-using System.Windows.Controls;
 using RemoteSysManager.Utils;
 
 namespace RemoteSysManager.Windows
