@@ -449,12 +449,9 @@ namespace RemoteSysManager
 
         public partial class Command : INotifyPropertyChanged
         {
-            /// <summary>
-            /// _actionType backs CommandType; the field name differs from the property name.
-            /// </summary>
             private bool _isSelected;
             private string _commandText;
-            private string _actionType;
+            private string _commandType;
             private string _deploymentFilePath;
             private string _deploymentParameters;
             private bool _copyDeploymentFolder;
@@ -477,10 +474,10 @@ namespace RemoteSysManager
 
             public string CommandType
             {
-                get => _actionType;
+                get => _commandType;
                 set
                 {
-                    _actionType = value;
+                    _commandType = value;
                     OnPropertyChanged(nameof(CommandType));
                 }
             }
