@@ -152,7 +152,7 @@ namespace RemoteSysManager
 
             // SelectedItems is cast to Host, so a selected row of any other type, such as a
             // new-item placeholder, throws here.
-            List<RemoteSysManager.MainWindow.Host> selectedHosts = currentHostsDataGrid.SelectedItems.Cast<RemoteSysManager.MainWindow.Host>().ToList();
+            List<Host> selectedHosts = currentHostsDataGrid.SelectedItems.Cast<Host>().ToList();
             if (selectedHosts.Count == 0)
             {
                 MessageBox.Show("Please select at least one host.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -384,7 +384,7 @@ namespace RemoteSysManager.Commands
             string destinationFolderPath = remotePath + destinationFolder;
             // The same folder seen from the target machine's local path, which is what the remote
             // script has to use.
-            string remoteFolderPath = System.IO.Path.Combine(_deploymentWorkingDirectory, $"{fileNameWithoutExtension}-{random}-{timestamp}");
+            string remoteFolderPath = Path.Combine(_deploymentWorkingDirectory, $"{fileNameWithoutExtension}-{random}-{timestamp}");
             // In folder mode the whole directory containing the file is copied, so that files next
             // to it are available to the installer.
             string sourcePath = _copyDeploymentFolder ? Path.GetDirectoryName(_filePath) : _filePath;
@@ -402,8 +402,7 @@ namespace RemoteSysManager.Commands
                 }
 
                 string remoteFilePath = Path.Combine(remoteFolderPath, fileName);
-                var output = await ExecuteRemoteCommand(remoteFilePath, remoteFolderPath, fileName, fileExtension);
-                string commandOutput = output;
+                string commandOutput = await ExecuteRemoteCommand(remoteFilePath, remoteFolderPath, fileName, fileExtension);
 
                 // An unsupported extension runs nothing, and the copied folder is deleted as after
                 // a run.

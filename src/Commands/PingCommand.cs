@@ -58,7 +58,7 @@ namespace RemoteSysManager.Commands
             {
                 try
                 {
-                    using var ping = new System.Net.NetworkInformation.Ping();
+                    using var ping = new Ping();
                     var reply = await ping.SendPingAsync(_host.HostAddress);
 
                     if (reply.Status == IPStatus.Success)

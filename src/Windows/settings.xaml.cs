@@ -68,9 +68,9 @@ namespace RemoteSysManager.Windows
 
             // IsChecked is bool?, so comparing with true stores a null (indeterminate) state as
             // false.
-            settings["StartAsAdmin"] = StartAsAdminCheckBox.IsChecked == true ? true : false;
-            settings["DeleteTrustedHosts"] = DeleteTrustedHostsCheckBox.IsChecked == true ? true : false;
-            settings["PasswordEncryption"] = PasswordEncryptionCheckBox.IsChecked == true ? true : false;
+            settings["StartAsAdmin"] = StartAsAdminCheckBox.IsChecked == true;
+            settings["DeleteTrustedHosts"] = DeleteTrustedHostsCheckBox.IsChecked == true;
+            settings["PasswordEncryption"] = PasswordEncryptionCheckBox.IsChecked == true;
 
             // Any text int.TryParse accepts is stored as is, including zero or negative numbers.
             // Empty text, non-numeric text or a value outside int range falls back to the same
@@ -90,7 +90,7 @@ namespace RemoteSysManager.Windows
             else
                 settings["ActionsDelay"] = 0;
 
-            settings["ExecuteActionsOnPublicAddresses"] = ExecuteActionsOnPublicAddressesCheckBox.IsChecked == true ? true : false;
+            settings["ExecuteActionsOnPublicAddresses"] = ExecuteActionsOnPublicAddressesCheckBox.IsChecked == true;
 
             // Settings are saved before DialogResult is set, because setting it closes a modal
             // dialog.
@@ -131,7 +131,7 @@ namespace RemoteSysManager.Windows
         {
             try
             {
-                var keyBytes = Convert.FromBase64String(key);
+                Convert.FromBase64String(key);
                 return true;
             }
             catch (FormatException)
