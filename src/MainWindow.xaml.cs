@@ -798,15 +798,15 @@ namespace RemoteSysManager
         #region Dynamically Generated Tabs
 
         /// <summary>
-        /// Syncs tabs and menus with updatedactionsBySection. Sections missing from it lose their
+        /// Syncs tabs and menus with updatedActionsBySection. Sections missing from it lose their
         /// tab and entry, and the rest are re-rendered. Quick Access is skipped here because
         /// UpdateQuickAccessCommands owns its rendering.
         /// </summary>
-        public void UpdateSectionsWithCommands(Dictionary<string, ObservableCollection<Command>> updatedactionsBySection)
+        public void UpdateSectionsWithCommands(Dictionary<string, ObservableCollection<Command>> updatedActionsBySection)
         {
             // Computed before the loop below adds keys, so only sections absent from the update
             // are removed.
-            var tabsToRemove = this._actionsBySection.Keys.Except(updatedactionsBySection.Keys).ToList();
+            var tabsToRemove = this._actionsBySection.Keys.Except(updatedActionsBySection.Keys).ToList();
             foreach (var tabName in tabsToRemove)
             {
                 var tabToRemove = DynamicTabControlCommands.Items.OfType<TabItem>()
@@ -829,11 +829,11 @@ namespace RemoteSysManager
                 this._actionsBySection.Remove(tabName);
             }
 
-            foreach (var tabName in updatedactionsBySection.Keys)
+            foreach (var tabName in updatedActionsBySection.Keys)
             {
                 if (tabName == "Quick Access") continue;
 
-                this._actionsBySection[tabName] = updatedactionsBySection[tabName];
+                this._actionsBySection[tabName] = updatedActionsBySection[tabName];
 
                 // Find the tab that matches the tabName
                 var tab = DynamicTabControlCommands.Items.OfType<TabItem>()
@@ -868,13 +868,13 @@ namespace RemoteSysManager
 
                     int buttonCount = 0;
 
-                    if (updatedactionsBySection[tabName].Count > 0)
+                    if (updatedActionsBySection[tabName].Count > 0)
                     {
                         // Placed before the "Edit section..." item, which therefore stays last.
                         sectionMenu?.Items.Insert(sectionMenu.Items.Count - 1, new Separator());
                     }
 
-                    foreach (Command operation in updatedactionsBySection[tabName])
+                    foreach (Command operation in updatedActionsBySection[tabName])
                     {
                         // Starts a new column after 3 buttons, the same grouping of 3 per column
                         // as Quick Access.
@@ -1040,9 +1040,9 @@ namespace RemoteSysManager
                     }
 
                     // Loop through the items (commands) within the context menu
-                    foreach (var item2 in menuItem.Items)
+                    foreach (var subItem in menuItem.Items)
                     {
-                        if (item2 is MenuItem subMenuItem)
+                        if (subItem is MenuItem subMenuItem)
                         {
                             MenuItem copiedSubMenuItem = new()
                             {
@@ -1065,7 +1065,7 @@ namespace RemoteSysManager
 
                             copiedMenuItem.Items.Add(copiedSubMenuItem);  // Add the copied sub-item to the copied context menu item
                         }
-                        else if (item2 is Separator)
+                        else if (subItem is Separator)
                         {
                             // The separator marks the end of the commands, so copying stops there
                             // and the edit item that follows is recreated below with the right

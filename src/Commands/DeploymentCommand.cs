@@ -676,9 +676,9 @@ namespace RemoteSysManager.Commands
             }
             // Loading into an empty range at ContentEnd appends rather than replaces.
             TextRange textRange = new TextRange(_commandOutputRichTextBox.Document.ContentEnd, _commandOutputRichTextBox.Document.ContentEnd);
-            using (MemoryStream fs = new MemoryStream(Encoding.UTF8.GetBytes(rtfBuilder.ToString())))
+            using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(rtfBuilder.ToString())))
             {
-                textRange.Load(fs, DataFormats.Rtf);
+                textRange.Load(stream, DataFormats.Rtf);
             }
             _commandOutputRichTextBox.ScrollToEnd();
         }
